@@ -46,6 +46,12 @@ namespace BONECAP.Menu
                 Main.DebugLog($"SlowMo Bypass set to {val}.");
             });
 
+            optionsPage.CreateEnum("Save Format", Color.green, Main.saveFormat, (val) =>
+            {
+                Main.saveFormat = (SaveFormat)val;
+                Main.DebugLog($"Save Format set to {val}.");
+            });
+
         }
     }
 }
