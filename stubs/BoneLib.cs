@@ -20,57 +20,55 @@ namespace BoneLib.BoneMenu
     public class Element
     {
         internal Action press;
-        internal Element(string name, Color color) { ElementName = name; ElementColor = color; }
+        internal Element(string name) { ElementName = name; }
         public string ElementName { get; }
-        public Color ElementColor { get; }
     }
 
     public sealed class FunctionElement : Element
     {
-        internal FunctionElement(string name, Color color) : base(name, color) { }
+        internal FunctionElement(string name) : base(name) { }
     }
 
     public sealed class BoolElement : Element
     {
-        internal BoolElement(string name, Color color) : base(name, color) { }
+        internal BoolElement(string name) : base(name) { }
         public bool Value { get; internal set; }
     }
 
     public sealed class EnumElement : Element
     {
-        internal EnumElement(string name, Color color) : base(name, color) { }
+        internal EnumElement(string name) : base(name) { }
         public Enum Value { get; internal set; }
     }
 
     public sealed class PageLinkElement : Element
     {
-        internal PageLinkElement(Page page) : base(page.Name, page.Color) { LinkedPage = page; }
+        internal PageLinkElement(Page page) : base(page.Name) { LinkedPage = page; }
         public Page LinkedPage { get; }
     }
 
     public sealed class Page
     {
-        private Page(string name, Color color) { Name = name; Color = color; }
-        public static Page Root { get; } = new Page("Root", Color.white);
+        private Page(string name) { Name = name; }
+        public static Page Root { get; } = new Page("Root");
         public string Name { get; }
-        public Color Color { get; }
         public List<Element> Elements { get; } = new List<Element>();
 
-        public Page CreatePage(string name, Color color) => Add(new PageLinkElement(new Page(name, color))).LinkedPage;
+        public Page CreatePage(string name, Color color) => Add(new PageLinkElement(new Page(name))).LinkedPage;
 
         public FunctionElement CreateFunction(string name, Color color, Action callback) =>
-            Add(new FunctionElement(name, color) { press = callback });
+            Add(new FunctionElement(name) { press = callback });
 
         public BoolElement CreateBool(string name, Color color, bool startingValue, Action<bool> callback)
         {
-            BoolElement element = new BoolElement(name, color) { Value = startingValue };
+            BoolElement element = new BoolElement(name) { Value = startingValue };
             element.press = () => callback(element.Value = !element.Value);
             return Add(element);
         }
 
         public EnumElement CreateEnum(string name, Color color, Enum startingValue, Action<Enum> callback)
         {
-            EnumElement element = new EnumElement(name, color) { Value = startingValue };
+            EnumElement element = new EnumElement(name) { Value = startingValue };
             element.press = () =>
             {
                 Array values = Enum.GetValues(startingValue.GetType());

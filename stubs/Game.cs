@@ -143,8 +143,8 @@ namespace StandIn
             Player.RigManager.avatar.GetComponentsInChildren<Transform>(true).First(t => t.name == name);
 
         /// <summary>
-        /// One frame: time advances (game time scaled by timeScale), the player moves, the melons'
-        /// updates and coroutines run, the hair settles, then the camera renders.
+        /// One frame: time advances (game time scaled by timeScale), the player moves, the
+        /// coroutines and the melons' late updates run, the hair settles, then the camera renders.
         /// </summary>
         public static void Frame(float deltaTime)
         {
@@ -165,7 +165,6 @@ namespace StandIn
                 hips.localRotation = down ? Quaternion.AngleAxis(-90f, Vector3.right) : Quaternion.identity;
                 hips.localPosition = new Vector3(0f, down ? Mathf.Max(hips.localPosition.y - 3f * Time.deltaTime, 0.15f) : 1f, 0f);
             }
-            foreach (MelonBase melon in MelonBase.RegisteredMelons.ToArray()) melon.OnUpdate();
             MelonCoroutines.Step();
             foreach (MelonBase melon in MelonBase.RegisteredMelons.ToArray()) melon.OnLateUpdate();
             if (alive) Bone("hair").localRotation = Quaternion.AngleAxis(20f * Mathf.Sin(Time.time * 9f), Vector3.forward);

@@ -13,7 +13,7 @@ namespace Il2CppInterop.Runtime.InteropTypes.Arrays
         private readonly T[] items;
         protected Il2CppArrayBase(T[] items) { this.items = items; }
         public int Length => items.Length;
-        public T this[int index] { get => items[index]; set => items[index] = value; }
+        public T this[int index] => items[index];
     }
 
     public sealed class Il2CppReferenceArray<T> : Il2CppArrayBase<T> where T : class

@@ -14,13 +14,9 @@ namespace MelonLoader
         {
             SystemType = type;
             Name = name;
-            Version = version;
-            Author = author;
         }
         public Type SystemType { get; }
         public string Name { get; }
-        public string Version { get; }
-        public string Author { get; }
     }
 
     [AttributeUsage(AttributeTargets.Assembly)]
@@ -37,7 +33,6 @@ namespace MelonLoader
         public void Register() => registered.Add(this);
         public void Unregister() => registered.Remove(this);
         public virtual void OnInitializeMelon() { }
-        public virtual void OnUpdate() { }
         public virtual void OnLateUpdate() { }
         public virtual void OnSceneWasUnloaded(int buildIndex, string sceneName) { }
     }
