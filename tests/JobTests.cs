@@ -93,10 +93,7 @@ namespace BONECAP.Tests
             Game.UnloadLevel();
             Transform avatar = Player.RigManager.avatar.transform;
             Vector3 start = avatar.position;
-            Press("Capture Motion");
-            Game.Play(0.5f, 60f);
-            Press("Stop Capture");
-            clip = Newest(Main.CaptureDirectory);
+            clip = Record(0.5f);
             Assert.Contains("Scene Root not available", Log);
             Assert.Equal("Avatar", clip.originMode);
             AssertSampled(clip, 29, "hip", start, avatar.rotation);

@@ -3,6 +3,7 @@ using System.IO;
 using System.Linq;
 using System.Text.Json;
 using BONECAP;
+using BONECAP.Capture;
 using BONECAP.Export;
 using BoneLib.BoneMenu;
 using MelonLoader.Utils;
@@ -62,7 +63,7 @@ namespace BONECAP.Tests
 
         /// <summary>A bone's sample in a frame: position xyz, rotation xyzw.</summary>
         internal static float[] Sample(MotionClip clip, int frame, string bone) => clip.frames
-            .GetRange((frame * clip.names.Length + Array.IndexOf(clip.names, bone)) * 7, 7).ToArray();
+            .GetRange((frame * clip.names.Length + Array.IndexOf(clip.names, bone)) * CaptureSession.Stride, CaptureSession.Stride).ToArray();
 
         protected static void Near(float expected, float actual, float tolerance = 1e-4f) =>
             Assert.InRange(actual, expected - tolerance, expected + tolerance);
