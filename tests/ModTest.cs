@@ -2,7 +2,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Text.Json;
-using BONECAP;
 using BONECAP.Capture;
 using BONECAP.Export;
 using BoneLib.BoneMenu;

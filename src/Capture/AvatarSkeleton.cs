@@ -5,8 +5,6 @@ using Il2CppInterop.Runtime.InteropTypes.Arrays;
 using Il2CppSLZ.Marrow;
 using Il2CppSLZ.Marrow.SceneStreaming;
 using Il2CppSLZ.Marrow.Warehouse;
-using Il2CppSLZ.VRMK;
-using Il2CppTMPro;
 using UnityEngine;
 using Avatar = Il2CppSLZ.VRMK.Avatar;
 

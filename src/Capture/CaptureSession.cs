@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using Il2CppSLZ.VRMK;
 using UnityEngine;
 
 namespace BONECAP.Capture

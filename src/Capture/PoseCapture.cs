@@ -2,7 +2,6 @@ using System;
 using System.Collections;
 using BoneLib.Notifications;
 using Il2CppSLZ.Bonelab;
-using Il2CppTMPro;
 using MelonLoader;
 using UnityEngine;
 
