@@ -27,7 +27,7 @@ namespace BONECAP.Capture
             if (Active) return;
             try
             {
-                callback = (Il2CppSystem.Action<ScriptableRenderContext, Camera>)(Action<ScriptableRenderContext, Camera>)OnBeginCameraRendering;
+                callback = (Action<ScriptableRenderContext, Camera>)OnBeginCameraRendering;
                 RenderPipelineManager.beginCameraRendering += callback;
                 Active = true;
                 Main.DebugLog("Render capture hook registered.");
