@@ -16,8 +16,8 @@ namespace BONECAP.Capture
         public readonly AvatarSkeleton skeleton;
         public readonly float frameRate;
         public readonly string originMode;
-        public readonly UnityEngine.Vector3 originPosition;
-        public readonly UnityEngine.Quaternion originRotation;
+        public readonly Vector3 originPosition;
+        public readonly Quaternion originRotation;
         public readonly bool fingerPhysics;
         public readonly System.DateTime started = System.DateTime.Now;
         private readonly Quaternion inverseOrigin;
