@@ -130,15 +130,15 @@ namespace BONECAP.Capture
             Animator animator = avatar.animator;
             if (animator != null)
             {
-                int bodyBoneCount = 0;
+                int slot = 0;
                 // Every slot up to LastBone is tried; slots the avatar doesn't map give null and
                 // are skipped.
-                while (bodyBoneCount < (int)HumanBodyBones.LastBone)
+                while (slot < (int)HumanBodyBones.LastBone)
                 {
                     Transform bone = null;
                     try
                     {
-                        bone = animator.GetBoneTransform((HumanBodyBones)bodyBoneCount);
+                        bone = animator.GetBoneTransform((HumanBodyBones)slot);
                     }
                     catch { }
                     if (bone != null && IsUnder(bone, rootId))
@@ -147,9 +147,9 @@ namespace BONECAP.Capture
                         bonesToCapture[id] = bone;
                         // A humanoid bone keeps any bindpose found for it earlier and only gains
                         // its slot name.
-                        boneHumanNames[id] = ((HumanBodyBones)bodyBoneCount).ToString();
+                        boneHumanNames[id] = ((HumanBodyBones)slot).ToString();
                     }
-                    bodyBoneCount++;
+                    slot++;
                 }
             }
 
