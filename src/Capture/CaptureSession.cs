@@ -133,15 +133,15 @@ namespace BONECAP.Capture
                 Transform t = transforms[i];
                 if (t == null) continue;
                 Vector3 position = inverseOrigin * (t.position - originPosition) * inverseScale;
-                Quaternion localRotation = inverseOrigin * t.rotation;
+                Quaternion rotation = inverseOrigin * t.rotation;
                 for (int copy = 0; copy < framesThisUpdate; copy++)
                 {
                     // Walks back one stride per copy: copy 0 is the last frame, copy 1 the one
                     // before it.
                     int at = data.Count - (copy + 1) * stride + i * Stride;
                     data[at] = position.x; data[at + 1] = position.y; data[at + 2] = position.z;
-                    data[at + 3] = localRotation.x; data[at + 4] = localRotation.y;
-                    data[at + 5] = localRotation.z; data[at + 6] = localRotation.w;
+                    data[at + 3] = rotation.x; data[at + 4] = rotation.y;
+                    data[at + 5] = rotation.z; data[at + 6] = rotation.w;
                 }
             }
             capturedOnFrame = -1;
