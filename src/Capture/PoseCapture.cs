@@ -116,9 +116,9 @@ namespace BONECAP.Capture
                     originPosition, originRotation, FingerPhysicsFix.PhysicsFingers());
                 if (!pose.Capture()) { Main.Send("Error", "Pose capture failed", NotificationType.Error, 3f); return; }
 
-                string pPath = Main.SaveCapture(pose.ToClip(), Main.PoseDirectory,
+                string posePath = Main.SaveCapture(pose.ToClip(), Main.PoseDirectory,
                     $"Pose_{DateTime.Now:yyyyMMdd_HHmmss}");
-                Main.DebugLog("Pose captured: " + pPath);
+                Main.DebugLog("Pose captured: " + posePath);
                 LastCaptureTime = Time.unscaledTime;
                 SetText(titles, "Pose Captured!");
             }
