@@ -193,7 +193,7 @@ namespace BONECAP.Tests
             Vector3 position = Quaternion.Inverse(yaw) * (t.position - origin);
             Quaternion rotation = Quaternion.Inverse(yaw) * t.rotation;
             float[] expected = { position.x, position.y, position.z, rotation.x, rotation.y, rotation.z, rotation.w };
-            for (int i = 0; i < 7; i++) Near(expected[i], sample[i]);
+            for (int i = 0; i < CaptureSession.Stride; i++) Near(expected[i], sample[i]);
         }
     }
 }
